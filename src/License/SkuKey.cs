@@ -1,0 +1,18 @@
+using Newtonsoft.Json;
+using Crestron.SimplSharp.Net.Https;
+
+namespace SOLNOTEC.License
+{
+    public struct SkuKey
+    {
+        public string sku;
+        public string key;
+
+        /// <summary>
+        /// These fields are optional metadata carried alongside sku and key.
+        /// </summary>
+        public string id;
+        public string version;
+        public bool isEntry;
+    }
+}
