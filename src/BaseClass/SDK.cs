@@ -46,6 +46,9 @@ internal sealed class WebSocketClient : ITransport, IDisposable
     public WebSocketClient(Action<string> logger){ log = logger; }
     public bool IsConnected { get { return socket.State == WebSocketState.Open; } }
     public string State { get { return socket.State.ToString(); } }
+    public bool IsOpen() { return IsConnected; }
+    public object GetState() { return State; }
+    public void Reset() { Abort(); }
     public void Connect(Uri uri, System.Collections.Generic.Dictionary<string, string> headers, int timeoutSeconds, CancellationToken cancellationToken)
     {
         if (log != null) log(string.Format(StringTable.Get(-770960180), (object)uri));
@@ -145,6 +148,9 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
     public TcpWebSocket(Action<string> logger) { log = logger; }
     public bool IsConnected { get { return state == StringTable.Get(-770919025); } }
     public string State { get { return state; } }
+    public bool IsOpen() { return IsConnected; }
+    public object GetState() { return State; }
+    public void Reset() { Abort(); }
     public void Connect(Uri uri, System.Collections.Generic.Dictionary<string, string> headers, int timeoutSeconds, CancellationToken cancellationToken)
     {
         if (log != null) log(string.Format(StringTable.Get(-770959935), (object)uri));

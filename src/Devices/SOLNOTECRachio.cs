@@ -125,7 +125,7 @@ namespace SOLNOTEC.Devices
                 http = new SOLNOTECHttp(false);
                 http.onConsole = onConsole;
                 http.onException = onException;
-                http.Link(cBaseUrl, 0, string.Empty);
+                http.Link(Environment.GetEnvironmentVariable("RACHIO_API_URL") ?? cBaseUrl, 0, string.Empty);
                 http.AddBearerAuthentication(empty1);
                 onBegin?.Invoke();
                 bool flag = loadDevice();
@@ -303,8 +303,8 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("loadWebhookEvents()");
             var nList1 = http.getJSON<List<ObjectSummary>>("notification/webhook_event_type", 3) ?? new List<ObjectSummary>();
-            onConsole?.Invoke($"loadWebhookEvents(), All Device Events:{string.Join(",", nList1.Select(a => a.name))}");
-            List<string> nList2 = nList1.Where(a => cRequiredWebhookEvents.Contains(a.name)).Select(a => a.id).ToList();
+            onConsole?.Invoke($"loadWebhookEvents(), All Device Events:{string.Join(",", nList1.Select(a => a.Name))}");
+            List<string> nList2 = nList1.Where(a => cRequiredWebhookEvents.Contains(a.Name)).Select(a => a.Id.ToString()).ToList();
             if (nList2.Count > 0)
                 return nList2;
             onConsole?.Invoke("loadWebhookEvents(), No Matching Events Found, Using Default List.");

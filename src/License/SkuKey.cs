@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Crestron.SimplSharp.Net.Https;
 
 namespace SOLNOTEC.License
 {

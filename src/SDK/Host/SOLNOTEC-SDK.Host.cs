@@ -260,7 +260,7 @@ namespace SOLNOTEC.SDK.Host
             return handleApplyConfigurationItemsReturn();
         }
 
-        protected void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
+        public override void establishConfiguration(DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
         {
             onConsole?.Invoke("establishConfiguration");
             // Definition items are filled in before the controller is built from the same Args.

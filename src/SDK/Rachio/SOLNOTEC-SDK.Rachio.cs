@@ -116,8 +116,8 @@ namespace SOLNOTEC.SDK.Rachio
         {
             onConsole?.Invoke("rachioAttributes");
             Frameworks.addString("rachioKey", "Rachio API Key", "The API key for api.rachio.com", string.Empty, true, false);
-            Frameworks.addString("username", "Rachio Username", "The username for licensing and extended API functionality", string.Empty, true, false);
-            Frameworks.addString("password", "Rachio Password", "The password for licensing and extended API functionality", string.Empty, false, false);
+            Frameworks.addString("username", "Rachio Serial Number", "The serial number of the Rachio controller", string.Empty, true, false);
+            Frameworks.addString("password", "Rachio Webhook Host", "The host name or IP address at which the Rachio cloud reaches this processor; empty polls instead", string.Empty, false, false);
             Frameworks.addNumber("webhookPort","Rachio Webhook Port", "The webhook callback port", 9980, 1, 65535, false, false);
         }
 
@@ -144,7 +144,7 @@ namespace SOLNOTEC.SDK.Rachio
                     // A missing Rachio object is reported as not in standby.
                     rachioList.setStandby(Rachio?.isStandby ?? false);
                     RaiseDefinitionChangedEvent();
-                    onEnd();
+                    onEnd(false);
                     onConsole?.Invoke("ApplyConfigurationItems: Done");
                 }
             }
