@@ -186,6 +186,7 @@ namespace SOLNOTEC.SDK.Host
                     Logger.displayMessage = _ => CrestronConsole.PrintLine(_module+": "+_);
                 }
             }
+            else Logger.Stop();
             onConsole?.Invoke($"otsSDKExtension.tesUIDebugFlagChangedtingChanged: {newTestState}, Frameworks: {Frameworks != null}");
             if (Frameworks != null) Frameworks.onConsole = newTestState ? (Action<string>)toConsole : null;
             debuggingChanged(newTestState);
