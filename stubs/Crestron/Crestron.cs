@@ -95,11 +95,8 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
         public DelegateDataDrivenConfigurationController(DriverControllerCreationArgs args, ApplyConfigurationItemValuesFunc apply, Delegate validate, Delegate cancel)
         {
-            Args = args;
             this.apply = apply;
         }
-
-        public DriverControllerCreationArgs Args { get; }
 
         public override ConfigurationItemErrors ApplyConfiguration(ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values) => apply(action, stepId, values);
     }

@@ -132,7 +132,7 @@ namespace SOLNOTEC.SDK.Device
                     owner.publish($"item{i}.state", on ? List.StateOn : List.StateOff);
                     owner.raiseEvent(on ? List.EventOn : List.EventOff, i);
                 }
-                owner.publish("icon", states.Any(a => a) ? List.TileOn : IconNoneOn);
+                owner.publish("icon", icon);
             }
         }
 
@@ -149,10 +149,12 @@ namespace SOLNOTEC.SDK.Device
             lock (sync)
             {
                 for (int i = 0; i < states.Length; i++) owner.publish($"item{i}.state", states[i] ? List.StateOn : List.StateOff);
-                owner.publish("icon", states.Any(a => a) ? List.TileOn : IconNoneOn);
+                owner.publish("icon", icon);
             }
             setStandby(standby);
         }
+
+        private string icon => states.Any(a => a) ? List.TileOn : IconNoneOn;
 
         private SOLNOTECRelayDevice relay(int index)
         {
