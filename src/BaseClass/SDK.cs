@@ -55,6 +55,7 @@ internal sealed class WebSocketClient : ITransport, IDisposable
         // Headers must be set before ConnectAsync. The options cannot be changed once the
         // connection has started.
         foreach (var header in headers) socket.Options.SetRequestHeader(header.Key, header.Value);
+        socket.Options.RemoteCertificateValidationCallback = System.Net.ServicePointManager.ServerCertificateValidationCallback;
         using (var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
         {
             // The linked source ends the connect on either the caller's token or the timeout,

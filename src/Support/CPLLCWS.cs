@@ -482,9 +482,9 @@ namespace SOLNOTEC.Support
                 string reason = DescribeFailure(ex);
                 onConsole?.Invoke("Library operation failed: " + reason + ". State: " + client.GetState() + ". Attempting to establish new connection.");
 
-                // Returning from here ends the lifecycle. Despite the log text, no reconnect is
-                // scheduled from this point.
+                // A lost connection is closed and opened again a second later, as Close(reset: true) does.
                 NotifyError("WebSocket connection lost: " + reason);
+                Close(true);
             }
         }
 

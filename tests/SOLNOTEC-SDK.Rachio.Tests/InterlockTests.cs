@@ -60,6 +60,7 @@ namespace SOLNOTEC.Tests
                 Assert.Equal("Scene 3", driver.List.Current);
                 Assert.Equal(new object[] { false, false, true, false }, Enumerable.Range(0, 4).Select(i => driver.Properties[$"button{i}.state"]));
                 driver.List.setMode("momentary");
+                Assert.DoesNotContain(true, Enumerable.Range(0, 4).Select(i => driver.Properties[$"button{i}.state"]));
                 driver.Actions["press"](0, null);
                 Assert.Equal(string.Empty, driver.List.Current);
                 driver.List.setMode(CPLLCSDKExtensionUIListInterlock.cInterlock);

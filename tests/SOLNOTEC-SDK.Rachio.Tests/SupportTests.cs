@@ -50,7 +50,7 @@ namespace SOLNOTEC.Tests
 
             public void send(string text) => socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
 
-            public void Dispose() => listener.Close();
+            public void Dispose() { socket?.Abort(); listener.Close(); }
         }
 
         [Fact]
@@ -85,20 +85,28 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void L1_while_the_peer_is_down_it_retries_with_growing_capped_delays()
+        public void L1_while_the_peer_is_down_it_retries_with_growing_capped_delays_and_reopens_a_lost_connection()
         {
             int port = Cloud.freePort();
             using (CPLLCWS client = new CPLLCWS { MaxRetryDelay = 3 })
             {
                 List<double> errors = new List<double>();
+                int opened = 0, closed = 0;
                 Stopwatch watch = Stopwatch.StartNew();
                 client.onError = _ => { lock (errors) errors.Add(watch.Elapsed.TotalSeconds); };
+                client.onOpened = () => opened++;
+                client.onClosed = () => closed++;
                 client.Link($"ws://127.0.0.1:{port}/");
                 client.Open();
                 Assert.True(Cloud.waitFor(() => errors.Count == 3));
                 using (Peer peer = new Peer(port))
                 {
                     Assert.True(Cloud.waitFor(() => client.Connected, 15));
+                }
+                Assert.True(Cloud.waitFor(() => closed == 1 && errors.Count >= 4));
+                using (Peer peer = new Peer(port))
+                {
+                    Assert.True(Cloud.waitFor(() => opened == 2, 15));
                 }
                 Assert.InRange(errors[1] - errors[0], 1.8, 2.9);
                 Assert.InRange(errors[2] - errors[1], 2.8, 3.9);

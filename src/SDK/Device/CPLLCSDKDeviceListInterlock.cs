@@ -51,6 +51,7 @@ namespace SOLNOTEC.SDK.Device
             // list and the call is skipped.
             onConsole?.Invoke(@"CPLLCSDKDeviceListInterlock:"+ sdkDevice.Name + @":setMode:" + mode);
             (_list as CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
+            updateUI();
         }
     }
 }
