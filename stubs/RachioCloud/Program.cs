@@ -44,10 +44,11 @@ namespace RachioCloud
 
         public static void Main(string[] args)
         {
-            using (Cloud cloud = new Cloud(args.Length > 1 ? args[1] : "account.json", args.Length > 0 ? int.Parse(args[0]) : 8088))
+            int port = args.Length > 0 ? int.Parse(args[0]) : 8088;
+            using (Cloud cloud = new Cloud(args.Length > 1 ? args[1] : "account.json", port))
             {
                 cloud.onRequest = Console.WriteLine;
-                Console.WriteLine($"Rachio cloud stand-in on http://127.0.0.1:{(args.Length > 0 ? args[0] : "8088")}/1/public/");
+                Console.WriteLine($"Rachio cloud stand-in on http://127.0.0.1:{port}/1/public/");
                 Thread.Sleep(Timeout.Infinite);
             }
         }

@@ -283,15 +283,11 @@ namespace SOLNOTEC.SDK.Extension
     public class CPLLCSDKExtensionUIListInterlock : CPLLCSDKExtensionUIButtonList
     {
         public const string cInterlock = "interlock";
-        public readonly SOLNOTECListButtonsDevice Device;
-        public readonly string coverType;
         private bool interlock = true;
 
         public CPLLCSDKExtensionUIListInterlock(SOLNOTECListButtonsDevice device, string coverType, int max, string item, int number)
             : base(item, Math.Min(number, max))
         {
-            Device = device;
-            this.coverType = coverType;
         }
 
         public string Current => Array.IndexOf(States, true) is int selected && selected >= 0 ? Names[selected] : null;
