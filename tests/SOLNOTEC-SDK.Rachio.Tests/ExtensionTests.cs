@@ -148,21 +148,23 @@ namespace SOLNOTEC.Tests
             string flag = Path.Combine(SOLNOTECLicensePaths.cDebug, "Crestron Electronics.SOLNOTEC-SDK.Rachio.flag");
             StringWriter console = new StringWriter();
             TextWriter original = Console.Out;
-            Console.SetOut(TextWriter.Synchronized(console));
+            TextWriter synced = TextWriter.Synchronized(console);
+            Func<string> text = () => { lock (synced) return console.ToString(); };
+            Console.SetOut(synced);
             try
             {
                 Directory.CreateDirectory(SOLNOTECLicensePaths.cDebug);
                 File.WriteAllText(flag, string.Empty);
                 Assert.True(Cloud.waitFor(() => host.Extension.Settings.isTesting));
                 configure();
-                Assert.True(Cloud.waitFor(() => console.ToString().Contains("SOLNOTEC-SDK.Rachio: rachioConnect")));
+                Assert.True(Cloud.waitFor(() => text().Contains("SOLNOTEC-SDK.Rachio: rachioConnect")));
                 File.Delete(flag);
                 Assert.True(Cloud.waitFor(() => !host.Extension.Settings.isTesting));
-                Assert.True(Cloud.waitFor(() => console.ToString().Contains("Debugging disabled")));
-                int length = console.ToString().Length;
+                Assert.True(Cloud.waitFor(() => text().Contains("Debugging disabled")));
+                int length = text().Length;
                 host.command("standby on");
                 System.Threading.Thread.Sleep(500);
-                Assert.Equal(length, console.ToString().Length);
+                Assert.Equal(length, text().Length);
             }
             finally
             {

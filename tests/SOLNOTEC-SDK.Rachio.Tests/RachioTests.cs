@@ -61,7 +61,7 @@ namespace SOLNOTEC.Tests
             {
                 Assert.True(rachio.Link(Cloud.Key, "SN-1001", "127.0.0.1", port));
                 Assert.False(rachio.usesWebhooks);
-                Assert.False(cloud.Requests.Exists(a => a.StartsWith("POST notification/webhook")));
+                lock (cloud.Requests) Assert.False(cloud.Requests.Exists(a => a.StartsWith("POST notification/webhook")));
             }
             finally
             {

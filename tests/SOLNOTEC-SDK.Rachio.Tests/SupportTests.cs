@@ -72,7 +72,7 @@ namespace SOLNOTEC.Tests
                 Assert.Equal("yes", peer.Header);
                 client.Send("hello");
                 peer.send("world");
-                Assert.True(Cloud.waitFor(() => peer.Received.Contains("hello") && messages.Contains("world")));
+                Assert.True(Cloud.waitFor(() => { lock (peer.Received) lock (messages) return peer.Received.Contains("hello") && messages.Contains("world"); }));
                 client.Close();
                 client.Close();
                 Assert.Equal(1, closed);
