@@ -33,7 +33,7 @@ namespace SOLNOTEC.Devices
         private string webhookUrl = string.Empty;
         private int pollingInterval = minPolling;
         private static readonly string[] cRequiredWebhookEvents = new string[] { "DEVICE_STATUS", "DEVICE_STATUS_EVENT", "DEVICE_DELETED", "ZONE_STATUS", "ZONE_DELETED" };
-        private static readonly string[] cDefaultWebhookEvents = new string[] { "DEVICE_STATUS", "DEVICE_STATUS_EVENT", "DEVICE_DELETED", "ZONE_STATUS", "ZONE_DELETE" };
+        private static readonly string[] cDefaultWebhookEvents = new string[] { "DEVICE_STATUS", "DEVICE_STATUS_EVENT", "DEVICE_DELETED", "ZONE_STATUS", "ZONE_DELETED" };
 
         public string SerialNumber => serial;
 
@@ -370,7 +370,7 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"setDeviceStatus(), subType:{subType}");
             bool flag1 = isOnline;
             bool flag2 = isStandby;
-            if (subType == "ON")
+            if (subType == "ONLINE" || subType == "ON")
                 flag1 = true;
             else if (subType == "OFFLINE" || subType == "OFF")
                 flag1 = false;

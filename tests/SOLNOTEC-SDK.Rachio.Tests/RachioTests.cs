@@ -96,6 +96,9 @@ namespace SOLNOTEC.Tests
                 Assert.True(Cloud.waitFor(() => !rachio.isOnline));
                 Assert.False(rachio.Zones[1].isAvailable);
                 Assert.False(rachio.isStandby);
+                client.PostAsync(url, new System.Net.Http.StringContent("{\"type\":\"DEVICE_STATUS\",\"subType\":\"ONLINE\",\"deviceId\":\"device-1\"}")).Wait();
+                Assert.True(Cloud.waitFor(() => rachio.isOnline));
+                Assert.True(rachio.Zones[1].isAvailable);
             }
         }
     }
