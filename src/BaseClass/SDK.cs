@@ -49,9 +49,9 @@ internal sealed class WebSocketClient : ITransport, IDisposable
     public bool IsOpen() { return IsConnected; }
     public object GetState() { return State; }
     public void Reset() { Abort(); }
-    public void Connect(Uri uri, System.Collections.Generic.Dictionary<string, string> headers, int timeoutSeconds, CancellationToken cancellationToken)
+    public void Connect(Uri uri, Dictionary<string, string> headers, int timeoutSeconds, CancellationToken cancellationToken)
     {
-        if (log != null) log(string.Format(StringTable.Get(-770960180), (object)uri));
+        if (log != null) log(string.Format(StringTable.Get(-770960180), uri));
         // Headers must be set before ConnectAsync. The options cannot be changed once the
         // connection has started.
         foreach (var header in headers) socket.Options.SetRequestHeader(header.Key, header.Value);
@@ -60,16 +60,16 @@ internal sealed class WebSocketClient : ITransport, IDisposable
         {
             // The linked source ends the connect on either the caller's token or the timeout,
             // whichever fires first.
-            linked.CancelAfter(TimeSpan.FromSeconds((double)timeoutSeconds));
+            linked.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
             socket.ConnectAsync(uri, linked.Token).GetAwaiter().GetResult();
         }
     }
     public void Send(byte[] data, int timeoutSeconds, CancellationToken cancellationToken)
     {
-        if (log != null) log(string.Format(StringTable.Get(-770960233), (object)data.Length));
+        if (log != null) log(string.Format(StringTable.Get(-770960233), data.Length));
         using (var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
         {
-            linked.CancelAfter(TimeSpan.FromSeconds((double)timeoutSeconds));
+            linked.CancelAfter(TimeSpan.FromSeconds(timeoutSeconds));
             // Each call sends one complete text message (endOfMessage true).
             socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, linked.Token).GetAwaiter().GetResult();
         }
@@ -87,7 +87,7 @@ internal sealed class WebSocketClient : ITransport, IDisposable
             // A close message returns false with the reason, and no payload is written for it.
             if (result.MessageType == WebSocketMessageType.Close)
             {
-                closeReason = string.Format(StringTable.Get(-770960316), (object)result.CloseStatus, (object)result.CloseStatusDescription);
+                closeReason = string.Format(StringTable.Get(-770960316), result.CloseStatus, result.CloseStatusDescription);
                 return false;
             }
             output.Write(buffer, 0, result.Count);
@@ -96,7 +96,7 @@ internal sealed class WebSocketClient : ITransport, IDisposable
     }
     public void Close()
     {
-        if (log != null) log(string.Format(StringTable.Get(-770960310), (object)socket.State));
+        if (log != null) log(string.Format(StringTable.Get(-770960310), socket.State));
         try
         {
             // A close can be sent only while open or after a peer close. Other states return at
@@ -127,12 +127,12 @@ internal sealed class WebSocketClient : ITransport, IDisposable
 internal sealed class Hub
 {
     private string id;
-    private System.Collections.Generic.List<DeviceInfo> devices;
+    private List<DeviceInfo> devices;
     public Hub() { }
     [Newtonsoft.Json.JsonProperty("id")]
     public string Id { get { return id; } set { id = value; } }
     [Newtonsoft.Json.JsonProperty("devices")]
-    public System.Collections.Generic.List<DeviceInfo> Devices { get { return devices; } set { devices = value; } }
+    public List<DeviceInfo> Devices { get { return devices; } set { devices = value; } }
 }
 /// <summary>
 /// A WebSocket client written over a raw TcpClient with optional TLS. It does its own HTTP upgrade
@@ -142,9 +142,9 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
 {
     readonly Action<string> log;
     TcpClient client;
-    System.IO.Stream stream;
+    Stream stream;
     readonly object writeLock = new object();
-    readonly System.Security.Cryptography.RandomNumberGenerator random = System.Security.Cryptography.RandomNumberGenerator.Create();
+    readonly RandomNumberGenerator random = RandomNumberGenerator.Create();
     volatile string state = StringTable.Get(-770906999);
     public TcpWebSocket(Action<string> logger) { log = logger; }
     public bool IsConnected { get { return state == StringTable.Get(-770919025); } }
@@ -152,9 +152,9 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
     public bool IsOpen() { return IsConnected; }
     public object GetState() { return State; }
     public void Reset() { Abort(); }
-    public void Connect(Uri uri, System.Collections.Generic.Dictionary<string, string> headers, int timeoutSeconds, CancellationToken cancellationToken)
+    public void Connect(Uri uri, Dictionary<string, string> headers, int timeoutSeconds, CancellationToken cancellationToken)
     {
-        if (log != null) log(string.Format(StringTable.Get(-770959935), (object)uri));
+        if (log != null) log(string.Format(StringTable.Get(-770959935), uri));
         state = StringTable.Get(-770959953);
         var secure = uri.Scheme == StringTable.Get(-770959294);
         // When the URI gives no port, the default is 443 for the secure scheme and 80 otherwise.
@@ -166,17 +166,17 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
             client = new TcpClient(); client.NoDelay = true;
             // ConnectAsync has no timeout of its own, so the wait is bounded here. On timeout the
             // attempt throws rather than hanging.
-            if (!client.ConnectAsync(uri.Host, port).Wait(TimeSpan.FromSeconds((double)timeoutSeconds)))
-                throw new System.IO.IOException(string.Format(StringTable.Get(-770959970), (object)uri.Host, (object)port, (object)timeoutSeconds));
-            System.IO.Stream networkStream = client.GetStream();
+            if (!client.ConnectAsync(uri.Host, port).Wait(TimeSpan.FromSeconds(timeoutSeconds)))
+                throw new IOException(string.Format(StringTable.Get(-770959970), uri.Host, port, timeoutSeconds));
+            Stream networkStream = client.GetStream();
             // These timeouts bound the TLS and HTTP handshake only. ReadTimeout is cleared again
             // after the upgrade.
             networkStream.ReadTimeout = timeoutSeconds * 1000; networkStream.WriteTimeout = timeoutSeconds * 1000;
             if (secure)
             {
                 // The certificate is accepted only when the platform reports no policy errors.
-                var secureStream = new System.Net.Security.SslStream(networkStream, false, (sender, certificate, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None);
-                secureStream.AuthenticateAsClient(uri.Host, null, System.Security.Authentication.SslProtocols.Tls | System.Security.Authentication.SslProtocols.Tls11 | System.Security.Authentication.SslProtocols.Tls12, false);
+                var secureStream = new SslStream(networkStream, false, (sender, certificate, chain, errors) => errors == SslPolicyErrors.None);
+                secureStream.AuthenticateAsClient(uri.Host, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, false);
                 networkStream = secureStream;
             }
             stream = networkStream;
@@ -190,7 +190,7 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
         // return. This check turns either case into a cancellation exception.
         cancellationToken.ThrowIfCancellationRequested();
     }
-    void PerformHandshake(Uri uri, int port, bool secure, System.Collections.Generic.Dictionary<string, string> headers)
+    void PerformHandshake(Uri uri, int port, bool secure, Dictionary<string, string> headers)
     {
         if (log != null) log(StringTable.Get(-770960029) + uri.PathAndQuery);
         // Sixteen random bytes, base64-encoded, form the handshake key. The server must echo a
@@ -198,8 +198,8 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
         var nonce = new byte[16]; random.GetBytes(nonce);
         var key = Convert.ToBase64String(nonce);
         // The Host header carries the port only when it is not the scheme default.
-        var host = uri.IsDefaultPort ? uri.Host : string.Format(StringTable.Get(-770900341), (object)uri.Host, (object)port);
-        var request = new System.Text.StringBuilder();
+        var host = uri.IsDefaultPort ? uri.Host : string.Format(StringTable.Get(-770900341), uri.Host, port);
+        var request = new StringBuilder();
         request.Append(StringTable.Get(-770960050) + uri.PathAndQuery + StringTable.Get(-770960077));
         request.Append(StringTable.Get(-770960083) + host + StringTable.Get(-770949807));
         request.Append(StringTable.Get(-770960112));
@@ -210,7 +210,7 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
         // ends the request.
         foreach (var header in headers) request.Append(header.Key + StringTable.Get(-770913271) + header.Value + StringTable.Get(-770949807));
         request.Append(StringTable.Get(-770949807));
-        var requestBytes = System.Text.Encoding.ASCII.GetBytes(request.ToString());
+        var requestBytes = Encoding.ASCII.GetBytes(request.ToString());
         stream.Write(requestBytes, 0, requestBytes.Length); stream.Flush();
         var lines = ReadHttpResponse().Split(new[] { StringTable.Get(-770949807) }, StringSplitOptions.RemoveEmptyEntries);
         var statusLine = lines.Length != 0 ? lines[0] : string.Empty;
@@ -231,28 +231,28 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
         {
             // The expected accept value is base64(SHA-1(key + fixed suffix)). A mismatch means the
             // reply was not a valid answer to this handshake.
-            var expected = Convert.ToBase64String(sha1.ComputeHash(System.Text.Encoding.ASCII.GetBytes(key + StringTable.Get(-770959807))));
+            var expected = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key + StringTable.Get(-770959807))));
             if (accept != expected) throw new WebSocketException(StringTable.Get(-770959830) + accept + StringTable.Get(-770959863) + expected + StringTable.Get(-770901424));
         }
     }
     string ReadHttpResponse()
     {
         if (log != null) log(StringTable.Get(-770959368));
-        var response = new System.Text.StringBuilder();
+        var response = new StringBuilder();
         // Reads one byte at a time until the header terminator, so no bytes of the first frame are
         // consumed into the HTTP response.
         while (!response.ToString().EndsWith(StringTable.Get(-770959499)))
         {
-            var value = stream.ReadByte(); if (value < 0) throw new System.IO.IOException(StringTable.Get(-770959418));
+            var value = stream.ReadByte(); if (value < 0) throw new IOException(StringTable.Get(-770959418));
             // Gives up on a response larger than 16384 characters so that a peer that never ends
             // its headers cannot grow memory without limit.
-            response.Append((char)value); if (response.Length > 16384) throw new System.IO.IOException(StringTable.Get(-770959467));
+            response.Append((char)value); if (response.Length > 16384) throw new IOException(StringTable.Get(-770959467));
         }
         return response.ToString();
     }
     public void Send(byte[] data, int timeoutSeconds, CancellationToken cancellationToken)
     {
-        if (log != null) log(string.Format(StringTable.Get(-770959490), (object)data.Length));
+        if (log != null) log(string.Format(StringTable.Get(-770959490), data.Length));
         // Sending is refused unless the state is the connected value that IsConnected checks.
         if (!IsConnected) throw new WebSocketException(StringTable.Get(-770959545));
         SendFrame(1, data);
@@ -277,7 +277,7 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
             // Caps one frame at 64 MiB (67108864 bytes) before allocating. A corrupt or hostile
             // header cannot make ReadExactly allocate gigabytes, and the later int cast stays in
             // range.
-            if (length > 67108864) throw new System.IO.IOException(string.Format(StringTable.Get(-770959594), (object)length));
+            if (length > 67108864) throw new IOException(string.Format(StringTable.Get(-770959594), length));
             var mask = masked ? ReadExactly(4) : null;
             var payload = ReadExactly((int)length);
             // Unmasks in place by XOR with the four mask bytes taken in turn, so byte i uses
@@ -297,16 +297,16 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
                     // With no status code in the payload, 1005 is reported, the close code that
                     // means no status was present.
                     var code = payload.Length >= 2 ? payload[0] << 8 | payload[1] : 1005;
-                    var reason = payload.Length > 2 ? System.Text.Encoding.UTF8.GetString(payload, 2, payload.Length - 2) : string.Empty;
+                    var reason = payload.Length > 2 ? Encoding.UTF8.GetString(payload, 2, payload.Length - 2) : string.Empty;
                     // The close reason uses the same format as WebSocketClient, so callers see one
                     // message shape from either transport. State is set before Close() so that
                     // Close sends the reply frame.
-                    closeReason = string.Format(StringTable.Get(-770960316), (object)code, (object)reason); state = StringTable.Get(-770961156); Close(); return false;
+                    closeReason = string.Format(StringTable.Get(-770960316), code, reason); state = StringTable.Get(-770961156); Close(); return false;
                 // A ping is answered with a pong carrying the same payload. The loop then waits
                 // for the next frame instead of returning.
                 case 9: SendFrame(10, payload); break;
                 case 10: continue;
-                default: throw new System.IO.IOException(string.Format(StringTable.Get(-770961176), (object)opcode));
+                default: throw new IOException(string.Format(StringTable.Get(-770961176), opcode));
             }
         }
     }
@@ -315,12 +315,12 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
         var result = new byte[count]; int offset = 0;
         // A zero or negative read means the peer closed the stream. The state is changed so
         // IsConnected turns false before the exception reaches the caller.
-        while (offset < count) { int read = stream.Read(result, offset, count - offset); if (read <= 0) { state = StringTable.Get(-770918896); throw new System.IO.IOException(StringTable.Get(-770961207)); } offset += read; }
+        while (offset < count) { int read = stream.Read(result, offset, count - offset); if (read <= 0) { state = StringTable.Get(-770918896); throw new IOException(StringTable.Get(-770961207)); } offset += read; }
         return result;
     }
     void SendFrame(int opcode, byte[] payload)
     {
-        if (log != null) log(string.Format(StringTable.Get(-770961258), (object)opcode, (object)payload.Length));
+        if (log != null) log(string.Format(StringTable.Get(-770961258), opcode, payload.Length));
         var mask = new byte[4]; random.GetBytes(mask);
         // The header is 2 bytes for payloads under 126, 4 bytes with a 16-bit length up to 65535,
         // and 10 bytes with a 64-bit length above that. A 300-byte payload gives 4 + 4 mask + 300
@@ -334,7 +334,7 @@ internal sealed class TcpWebSocket : ITransport, IDisposable
         if (length < 126) frame[1] = (byte)(128 | length);
         else if (length <= 65535) { frame[1] = 254; frame[2] = (byte)(length >> 8); frame[3] = (byte)length; }
         else { frame[1] = 255; for (int index = 0; index < 8; index++) frame[2 + index] = (byte)((long)length >> 8 * (7 - index)); }
-        System.Array.Copy(mask, 0, frame, headerLength, 4);
+        Array.Copy(mask, 0, frame, headerLength, 4);
         for (int index = 0; index < length; index++) frame[headerLength + 4 + index] = (byte)(payload[index] ^ mask[index % 4]);
         // Pong replies from the receive thread and Send from callers can write at once. The lock
         // keeps their frames from interleaving on the stream.
@@ -416,7 +416,7 @@ internal sealed class WebhookConfig
     private DeviceRef device;
     private string externalId;
     private string url;
-    private System.Collections.Generic.List<DeviceRef> eventTypes;
+    private List<DeviceRef> eventTypes;
     public WebhookConfig() { }
     [Newtonsoft.Json.JsonProperty("device")]
     public DeviceRef Device { get { return device; } set { device = value; } }
@@ -425,7 +425,7 @@ internal sealed class WebhookConfig
     [Newtonsoft.Json.JsonProperty("url")]
     public string Url { get { return url; } set { url = value; } }
     [Newtonsoft.Json.JsonProperty("eventTypes")]
-    public System.Collections.Generic.List<DeviceRef> EventTypes { get { return eventTypes; } set { eventTypes = value; } }
+    public List<DeviceRef> EventTypes { get { return eventTypes; } set { eventTypes = value; } }
 }
 internal sealed class ZoneState
 {
@@ -467,7 +467,7 @@ internal sealed class DeviceInfo
     private string macAddress;
     private string model;
     private bool isDeleted;
-    private System.Collections.Generic.List<Zone> zones;
+    private List<Zone> zones;
     public DeviceInfo() { }
     [Newtonsoft.Json.JsonProperty("id")]
     public string Id { get { return id; } set { id = value; } }
@@ -488,7 +488,7 @@ internal sealed class DeviceInfo
     [Newtonsoft.Json.JsonProperty("deleted")]
     public bool IsDeleted { get { return isDeleted; } set { isDeleted = value; } }
     [Newtonsoft.Json.JsonProperty("zones")]
-    public System.Collections.Generic.List<Zone> Zones { get { return zones; } set { zones = value; } }
+    public List<Zone> Zones { get { return zones; } set { zones = value; } }
 }
 internal sealed class Zone
 {

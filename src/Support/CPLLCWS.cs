@@ -62,9 +62,9 @@ namespace SOLNOTEC.Support
         private readonly object _sync = new object();
         /// <summary>
         /// This lock serialises sends, and Close also takes it so a close frame never interleaves
-        /// with a write in progress. Despite its name, the receive loop never takes it.
+        /// with a write in progress.
         /// </summary>
-        private readonly SemaphoreSlim _receiveLock = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
         private readonly Dictionary<string, string> _requestHeaders =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
@@ -250,7 +250,7 @@ namespace SOLNOTEC.Support
 
                     attempt++;
                     onConsole?.Invoke($"Connection attempt {attempt} to {_url} using own client: {UseOwnClient}.");
-                    ITransport candidate = UseOwnClient ? (ITransport)new TcpWebSocket(onConsole) : new WebSocketClient(onConsole);
+                    ITransport candidate = UseOwnClient ? new TcpWebSocket(onConsole) : new WebSocketClient(onConsole);
                     Dictionary<string, string> headers;
 
                     lock (_sync)
@@ -397,7 +397,7 @@ namespace SOLNOTEC.Support
                 return;
             }
 
-            _receiveLock.Wait();
+            _sendLock.Wait();
             try
             {
                 // The send uses the session token, so Close cancels a blocked send.
@@ -417,7 +417,7 @@ namespace SOLNOTEC.Support
             }
             finally
             {
-                _receiveLock.Release();
+                _sendLock.Release();
             }
         }
 
@@ -549,10 +549,10 @@ namespace SOLNOTEC.Support
 
             // A graceful close is attempted only if the send lock is free within 2 seconds, so a
             // stuck send cannot block Close.
-            if (client != null && client.IsOpen() && _receiveLock.Wait(TimeSpan.FromSeconds(2)))
+            if (client != null && client.IsOpen() && _sendLock.Wait(TimeSpan.FromSeconds(2)))
             {
                 try { client.Close(); }
-                finally { _receiveLock.Release(); }
+                finally { _sendLock.Release(); }
             }
 
             // Cancel and Abort come after the graceful close and unblock a pending Receive or
