@@ -13,42 +13,12 @@ namespace SOLNOTEC.Support
     /// <typeparam name="T"></typeparam>
     public class PCQueue<T> : IDisposable
     {
-        private string cName()
-        {
-            return _name;
-        }
-
-        private void cName(string _value)
-        {
-            _name = _value;
-        }
-
         private string _name;
 
         /// <summary>
         /// Reference to the Consuming Thread.
         /// </summary>
-        private Thread cCT()
-        {
-            return _consumingThread;
-        }
-
-        private void cCT(Thread _value)
-        {
-            _consumingThread = _value;
-        }
-
         private Thread _consumingThread;
-
-        private BlockingCollection<T> cQ()
-        {
-            return _queue;
-        }
-
-        private void cQ(BlockingCollection<T> _value)
-        {
-            _queue = _value;
-        }
 
         private BlockingCollection<T> _queue;
 
@@ -67,11 +37,11 @@ namespace SOLNOTEC.Support
         /// <param name="max"></param>
         public PCQueue(string name, ThreadPriority priority = ThreadPriority.Normal, int max = 100)
         {
-            cName(name);
+            _name = name;
             // The bound is max. Enqueue blocks while it is full, and TryEnqueue returns false.
-            cQ(new BlockingCollection<T>(max));
-            cCT(new Thread(Consume) { IsBackground = true, Priority = priority });
-            cCT().Start();
+            _queue = new BlockingCollection<T>(max);
+            _consumingThread = new Thread(Consume) { IsBackground = true, Priority = priority };
+            _consumingThread.Start();
         }
 
         /// <summary>Stop processing new queue elements. Should be called when program is terminating.</summary>
@@ -79,19 +49,19 @@ namespace SOLNOTEC.Support
         {
             try
             {
-                if (cQ().IsAddingCompleted)
+                if (_queue.IsAddingCompleted)
                     return;
 
                 // After CompleteAdding, the consumer drains the remaining items and then exits.
                 // Further adds throw InvalidOperationException, which is swallowed.
-                cQ().CompleteAdding();
+                _queue.CompleteAdding();
 
                 // Prevent self-join deadlock if Stop() is called from the consumer thread (e.g., from onDequeued)
-                if (Thread.CurrentThread != cCT())
+                if (Thread.CurrentThread != _consumingThread)
                 {
                     // The wait is limited to one second, so items still being processed may
                     // outlive Stop.
-                    cCT()?.Join(1000);
+                    _consumingThread?.Join(1000);
                 }
             }
             catch (Exception)
@@ -107,11 +77,11 @@ namespace SOLNOTEC.Support
                 T discarded;
                 // With a zero timeout, TryTake drains without blocking and stops when the queue is
                 // empty.
-                while (cQ().TryTake(out discarded, 0))
+                while (_queue.TryTake(out discarded, 0))
                 {
                 }
             }
-            catch (Exception e) { if (onException != null) onException($"PCQueue [{cName()}] - Clear failed!", e); }
+            catch (Exception e) { if (onException != null) onException($"PCQueue [{_name}] - Clear failed!", e); }
         }
 
         /// <summary>Add an item to the queue.</summary>
@@ -119,14 +89,14 @@ namespace SOLNOTEC.Support
         {
             try
             {
-                if (onConsole != null) onConsole($"PCQueue [{cName()}] - Enqueued: {item}");
-                cQ().Add(item);
+                if (onConsole != null) onConsole($"PCQueue [{_name}] - Enqueued: {item}");
+                _queue.Add(item);
             }
             catch (InvalidOperationException)
             {
                 // Queue completed (stop signal received)
             }
-            catch (Exception e) { if (onException != null) onException($"PCQueue [{cName()}] - Enqueue failed!", e); }
+            catch (Exception e) { if (onException != null) onException($"PCQueue [{_name}] - Enqueue failed!", e); }
         }
 
         /// <summary>Try to add an item to the queue without blocking.</summary>
@@ -134,10 +104,10 @@ namespace SOLNOTEC.Support
         {
             try
             {
-                if (!cQ().TryAdd(item, 0))
+                if (!_queue.TryAdd(item, 0))
                     return false;
 
-                if (onConsole != null) onConsole($"PCQueue [{cName()}] - Enqueued: {item}");
+                if (onConsole != null) onConsole($"PCQueue [{_name}] - Enqueued: {item}");
                 return true;
             }
             catch (InvalidOperationException)
@@ -146,7 +116,7 @@ namespace SOLNOTEC.Support
                 return false;
             }
             catch (Exception e) {
-                if (onException != null) onException($"PCQueue [{cName()}] - TryEnqueue failed!", e);
+                if (onException != null) onException($"PCQueue [{_name}] - TryEnqueue failed!", e);
                 return false;
             }
         }
@@ -157,11 +127,11 @@ namespace SOLNOTEC.Support
         /// </summary>
         private void Consume()
         {
-            if (onConsole != null) onConsole($"PCQueue [{cName()}] - Consuming thread started.");
+            if (onConsole != null) onConsole($"PCQueue [{_name}] - Consuming thread started.");
 
             try
             {
-                foreach (var item in cQ().GetConsumingEnumerable())
+                foreach (var item in _queue.GetConsumingEnumerable())
                 {
                     try
                     {
@@ -169,7 +139,7 @@ namespace SOLNOTEC.Support
                         // reported and processing continues.
                         if (onDequeued != null) onDequeued(item);
                     }
-                    catch (Exception e) { if (onException != null) onException($"PCQueue [{cName()}] - Dequeued item process failed", e); }
+                    catch (Exception e) { if (onException != null) onException($"PCQueue [{_name}] - Dequeued item process failed", e); }
                 }
             }
             catch (ObjectDisposedException)
@@ -178,10 +148,10 @@ namespace SOLNOTEC.Support
             }
             catch (Exception e)
             {
-                if (onException != null) onException($"PCQueue [{cName()}] - Consume thread exception", e);
+                if (onException != null) onException($"PCQueue [{_name}] - Consume thread exception", e);
             }
 
-            if (onConsole != null) onConsole($"PCQueue [{cName()}] - Consuming thread stopped.");
+            if (onConsole != null) onConsole($"PCQueue [{_name}] - Consuming thread stopped.");
         }
 
         /// <summary>Stops the queue and releases its resources.</summary>
@@ -192,7 +162,7 @@ namespace SOLNOTEC.Support
                 Stop();
                 // The queue can be disposed while the consumer is still running if the join timed
                 // out. That case surfaces as ObjectDisposedException in Consume.
-                cQ().Dispose();
+                _queue.Dispose();
             }
             catch (Exception)
             {
