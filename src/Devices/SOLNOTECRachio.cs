@@ -100,7 +100,7 @@ namespace SOLNOTEC.Devices
             if (http != null) http.onConsole = console;
             if (webhook != null) webhook.onConsole = console;
             if (polling != null) polling.onConsole = console;
-            foreach (RachioZone b in Zones.Values) b.onConsole = console;
+            foreach (RachioZone zone in Zones.Values) zone.onConsole = console;
         }
 
         public bool Link(string apiKey, string serialNumber, string webhookHost = "", int webhookPort = 0)
@@ -109,10 +109,10 @@ namespace SOLNOTEC.Devices
             try
             {
                 Dispose();
-                string empty1 = apiKey?.Trim() ?? string.Empty;
+                string trimmedKey = apiKey?.Trim() ?? string.Empty;
                 setSerialNumber(serialNumber?.Trim() ?? string.Empty);
                 setIsLinked(false);
-                if (empty1 == string.Empty)
+                if (trimmedKey == string.Empty)
                 {
                     onInvalidLogin?.Invoke();
                     return false;
@@ -126,21 +126,21 @@ namespace SOLNOTEC.Devices
                 http.onConsole = onConsole;
                 http.onException = onException;
                 http.Link(Environment.GetEnvironmentVariable("RACHIO_API_URL") ?? cBaseUrl, 0, string.Empty);
-                http.AddBearerAuthentication(empty1);
+                http.AddBearerAuthentication(trimmedKey);
                 onBegin?.Invoke();
-                bool flag = loadDevice();
-                if (flag)
+                bool loaded = loadDevice();
+                if (loaded)
                 {
                     foreach (RachioZone current in Zones.Values.OrderBy(a => a.Number))
                         onAdd?.Invoke(current);
                     readSchedule();
                     setIsLinked(true);
-                    string str = webhookHost?.Trim() ?? string.Empty;
-                    if (str == string.Empty || webhookPort <= 0 || !startWebhook(str, webhookPort))
+                    string host = webhookHost?.Trim() ?? string.Empty;
+                    if (host == string.Empty || webhookPort <= 0 || !startWebhook(host, webhookPort))
                         startPolling();
                 }
                 onEnd?.Invoke();
-                return flag;
+                return loaded;
             }
             catch (Exception ex)
             {
@@ -152,27 +152,27 @@ namespace SOLNOTEC.Devices
         private bool loadDevice()
         {
             onConsole?.Invoke($"loadDevice(), SerialNumber:{SerialNumber}");
-            DeviceRef jsonA = http.getJSON<DeviceRef>("person/info", 3);
+            DeviceRef personRef = http.getJSON<DeviceRef>("person/info", 3);
             if (!successfulResponse("person/info"))
                 return false;
-            Hub jsonB = http.getJSON<Hub>("person/" + (jsonA?.Id ?? ""), 3);
+            Hub person = http.getJSON<Hub>("person/" + (personRef?.Id ?? ""), 3);
             if (!successfulResponse("person"))
                 return false;
-            DeviceInfo attachment = jsonB?.Devices?.FirstOrDefault(a => sameController(a));
-            if (attachment == null)
+            DeviceInfo device = person?.Devices?.FirstOrDefault(a => sameController(a));
+            if (device == null)
             {
-                onConsole?.Invoke($"Device Not Found, Total Devices:{jsonB?.Devices?.Count ?? 0}, SearchingFor:{SerialNumber}, SerialNumbers:" + string.Join(",", (jsonB?.Devices ?? new List<DeviceInfo>()).Select(a => a.SerialNumber)));
+                onConsole?.Invoke($"Device Not Found, Total Devices:{person?.Devices?.Count ?? 0}, SearchingFor:{SerialNumber}, SerialNumbers:" + string.Join(",", (person?.Devices ?? new List<DeviceInfo>()).Select(a => a.SerialNumber)));
                 onDeviceNotFound?.Invoke();
                 return false;
             }
-            setDeviceId(attachment.Id);
-            setMacAddress(attachment.MacAddress ?? string.Empty);
-            setModel(attachment.Model ?? string.Empty);
-            applyDevice(attachment);
+            setDeviceId(device.Id);
+            setMacAddress(device.MacAddress ?? string.Empty);
+            setModel(device.Model ?? string.Empty);
+            applyDevice(device);
             lock (zoneLock)
             {
                 zones = new Dictionary<int, RachioZone>();
-                foreach (Zone zone in attachment.Zones ?? new List<Zone>())
+                foreach (Zone zone in device.Zones ?? new List<Zone>())
                 {
                     if (zone.ZoneNumber >= 1 && !zones.ContainsKey(zone.ZoneNumber))
                     {
@@ -194,22 +194,22 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"applyDevice(), device?.name:{device?.Name}, device?.on:{device?.IsOn}, device?.status:{device?.Status}");
             if (device == null)
                 return false;
-            string str = string.IsNullOrWhiteSpace(device.Name) ? Name : device.Name.Trim();
-            bool flag1 = !device.IsOn;
-            bool flag2 = !string.Equals(device.Status, "OFFLINE", StringComparison.OrdinalIgnoreCase);
-            bool flag3 = str != Name || flag1 != isStandby || flag2 != isOnline;
-            setName(str);
-            setIsStandby(flag1);
-            setOnline(flag2);
-            return flag3;
+            string newName = string.IsNullOrWhiteSpace(device.Name) ? Name : device.Name.Trim();
+            bool newStandby = !device.IsOn;
+            bool newOnline = !string.Equals(device.Status, "OFFLINE", StringComparison.OrdinalIgnoreCase);
+            bool changed = newName != Name || newStandby != isStandby || newOnline != isOnline;
+            setName(newName);
+            setIsStandby(newStandby);
+            setOnline(newOnline);
+            return changed;
         }
 
         private void setOnline(bool state)
         {
             onConsole?.Invoke($"setOnline(), state:{state}");
             setIsOnline(state);
-            foreach (RachioZone b in Zones.Values)
-                b.isAvailable = state;
+            foreach (RachioZone zone in Zones.Values)
+                zone.isAvailable = state;
         }
 
         private bool successfulResponse(string name)
@@ -289,7 +289,7 @@ namespace SOLNOTEC.Devices
                 webhookId = response?.Id ?? string.Empty;
                 setWebhookUrl(webhookUrl);
                 setUsesWebhooks(true);
-                onConsole?.Invoke("Webhook Started, Id:" + webhookId + ", Url:" + webhookUrl + ", Events:[" + string.Join(", ", (IEnumerable<string>)events) + "]");
+                onConsole?.Invoke("Webhook Started, Id:" + webhookId + ", Url:" + webhookUrl + ", Events:[" + string.Join(", ", events) + "]");
                 return true;
             }
             catch (Exception ex)
@@ -302,11 +302,11 @@ namespace SOLNOTEC.Devices
         private List<string> loadWebhookEvents()
         {
             onConsole?.Invoke("loadWebhookEvents()");
-            var nList1 = http.getJSON<List<ObjectSummary>>("notification/webhook_event_type", 3) ?? new List<ObjectSummary>();
-            onConsole?.Invoke($"loadWebhookEvents(), All Device Events:{string.Join(",", nList1.Select(a => a.Name))}");
-            List<string> nList2 = nList1.Where(a => cRequiredWebhookEvents.Contains(a.Name)).Select(a => a.Id.ToString()).ToList();
-            if (nList2.Count > 0)
-                return nList2;
+            var eventTypes = http.getJSON<List<ObjectSummary>>("notification/webhook_event_type", 3) ?? new List<ObjectSummary>();
+            onConsole?.Invoke($"loadWebhookEvents(), All Device Events:{string.Join(",", eventTypes.Select(a => a.Name))}");
+            List<string> required = eventTypes.Where(a => cRequiredWebhookEvents.Contains(a.Name)).Select(a => a.Id.ToString()).ToList();
+            if (required.Count > 0)
+                return required;
             onConsole?.Invoke("loadWebhookEvents(), No Matching Events Found, Using Default List.");
             return cDefaultWebhookEvents.ToList();
         }
@@ -314,13 +314,13 @@ namespace SOLNOTEC.Devices
         private void removeWebhook()
         {
             onConsole?.Invoke("removeWebhook()");
-            foreach (var nList in http.getJSON<List<DeviceLink>>("notification/" + DeviceId + "/webhook", 3) ?? new List<DeviceLink>())
+            foreach (var hook in http.getJSON<List<DeviceLink>>("notification/" + DeviceId + "/webhook", 3) ?? new List<DeviceLink>())
             {
-                bool flag = nList.ExternalId == ExternalId || nList.ExternalId == SerialNumber;
-                onConsole?.Invoke($"removeWebhook(), id:{nList.Id}, externalId{nList.ExternalId}, url:{nList.Url}, value:{flag}");
-                if (flag)
+                bool ours = hook.ExternalId == ExternalId || hook.ExternalId == SerialNumber;
+                onConsole?.Invoke($"removeWebhook(), id:{hook.Id}, externalId{hook.ExternalId}, url:{hook.Url}, value:{ours}");
+                if (ours)
                 {
-                    http.deleteNoResponse("notification/webhook/" + nList.Id, 3);
+                    http.deleteNoResponse("notification/webhook/" + hook.Id, 3);
                     successfulResponse("removeWebhook()");
                 }
             }
@@ -331,32 +331,32 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke($"onWebhookReceived(), Content: {content}");
             try
             {
-                ZoneEvent jsonObject = JsonConvert.DeserializeObject<ZoneEvent>(content);
-                if (jsonObject == null)
+                ZoneEvent received = JsonConvert.DeserializeObject<ZoneEvent>(content);
+                if (received == null)
                     return;
-                if (!string.IsNullOrEmpty(jsonObject.DeviceId) && jsonObject.DeviceId != DeviceId)
+                if (!string.IsNullOrEmpty(received.DeviceId) && received.DeviceId != DeviceId)
                     return;
 
-                string eventType = jsonObject.Type;
+                string eventType = received.Type;
                 if (eventType == "DEVICE_STATUS")
                 {
-                    setDeviceStatus(jsonObject.SubType);
+                    setDeviceStatus(received.SubType);
                 }
                 else if (eventType == "ZONE_STATUS_EVENT")
                 {
-                    setZone(jsonObject);
+                    setZone(received);
                 }
                 else if (eventType == "ZONE_STATUS")
                 {
-                    if (jsonObject.SubType == "ZONE_COMPLETED" || jsonObject.SubType == "ZONE_STOPPED")
+                    if (received.SubType == "ZONE_COMPLETED" || received.SubType == "ZONE_STOPPED")
                         readSchedule();
                 }
                 else if (eventType == "DEVICE_STATUS_EVENT")
                 {
-                    if (jsonObject.SubType == "ZONE_STATUS")
+                    if (received.SubType == "ZONE_STATUS")
                         readDevice();
-                    else if (jsonObject.SubType == "ZONE_DELETED")
-                        loadZone(jsonObject.ZoneId);
+                    else if (received.SubType == "ZONE_DELETED")
+                        loadZone(received.ZoneId);
                 }
             }
             catch (Exception ex)
@@ -368,48 +368,48 @@ namespace SOLNOTEC.Devices
         private void setDeviceStatus(string subType)
         {
             onConsole?.Invoke($"setDeviceStatus(), subType:{subType}");
-            bool flag1 = isOnline;
-            bool flag2 = isStandby;
+            bool newOnline = isOnline;
+            bool newStandby = isStandby;
             if (subType == "ONLINE" || subType == "ON")
-                flag1 = true;
+                newOnline = true;
             else if (subType == "OFFLINE" || subType == "OFF")
-                flag1 = false;
+                newOnline = false;
             else if (subType == "STANDBY_ON")
-                flag2 = true;
+                newStandby = true;
             else if (subType == "STANDBY_OFF")
-                flag2 = false;
+                newStandby = false;
             else
                 return;
-            if (flag1 == isOnline && flag2 == isStandby)
+            if (newOnline == isOnline && newStandby == isStandby)
                 return;
-            setIsStandby(flag2);
-            if (flag1 != isOnline)
+            setIsStandby(newStandby);
+            if (newOnline != isOnline)
             {
-                setOnline(flag1);
+                setOnline(newOnline);
                 foreach (RachioZone zone in Zones.Values)
                     onUpdate?.Invoke(zone);
             }
             onStatus?.Invoke();
         }
 
-        private void setZone(ZoneEvent b)
+        private void setZone(ZoneEvent zoneEvent)
         {
-            onConsole?.Invoke($"setZone(), zoneNumber:{b.ZoneNumber}, topic:{b.SubType}, value:{b.Duration}");
-            RachioZone h;
+            onConsole?.Invoke($"setZone(), zoneNumber:{zoneEvent.ZoneNumber}, topic:{zoneEvent.SubType}, value:{zoneEvent.Duration}");
+            RachioZone zone;
             lock (zoneLock)
-                zones.TryGetValue(b.ZoneNumber, out h);
-            if (h == null)
+                zones.TryGetValue(zoneEvent.ZoneNumber, out zone);
+            if (zone == null)
                 return;
-            var topic = b.SubType;
+            var topic = zoneEvent.SubType;
             if (topic == "ZONE_RUNNING")
             {
-                setZone(h, b.Duration);
+                setZone(zone, zoneEvent.Duration);
             }
             else if (topic == "ZONE_COMPLETED" || topic == "ZONE_STOPPED")
             {
-                if (!h.SetOnWithTimer(false, 0))
+                if (!zone.SetOnWithTimer(false, 0))
                     return;
-                onUpdate?.Invoke(h);
+                onUpdate?.Invoke(zone);
             }
         }
 
@@ -427,9 +427,7 @@ namespace SOLNOTEC.Devices
         private void poll()
         {
             onConsole?.Invoke($"poll(), pollCount:{pollCount}");
-            int num = pollCount + 1;
-            pollCount = num;
-            if (num % 5 == 0)
+            if (++pollCount % 5 == 0)
                 readDevice();
             readSchedule();
         }
@@ -441,14 +439,14 @@ namespace SOLNOTEC.Devices
             {
                 if (http == null || DeviceId == string.Empty)
                     return;
-                DeviceInfo jsonA = http.getJSON<DeviceInfo>("device/" + DeviceId, 3);
+                DeviceInfo device = http.getJSON<DeviceInfo>("device/" + DeviceId, 3);
                 if (!successfulResponse("readDevice()"))
                     return;
-                bool flag1 = isOnline;
-                bool flag2 = applyDevice(jsonA);
-                foreach (Zone zone in jsonA?.Zones ?? new List<Zone>())
-                    applyZone(zone, flag1 != isOnline);
-                if (!flag2)
+                bool wasOnline = isOnline;
+                bool changed = applyDevice(device);
+                foreach (Zone zone in device?.Zones ?? new List<Zone>())
+                    applyZone(zone, wasOnline != isOnline);
+                if (!changed)
                     return;
                 onStatus?.Invoke();
             }
@@ -465,10 +463,10 @@ namespace SOLNOTEC.Devices
             {
                 if (http == null || string.IsNullOrEmpty(zoneId))
                     return;
-                Zone zoneWebhook = http.getJSON<Zone>("zone/" + zoneId, 3);
+                Zone zone = http.getJSON<Zone>("zone/" + zoneId, 3);
                 if (!successfulResponse("loadZone()"))
                     return;
-                applyZone(zoneWebhook, false);
+                applyZone(zone, false);
             }
             catch (Exception ex)
             {
@@ -476,22 +474,22 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void applyZone(Zone b, bool g)
+        private void applyZone(Zone zone, bool availabilityChanged)
         {
-            if (b == null)
+            if (zone == null)
                 return;
-            RachioZone h;
+            RachioZone rachioZone;
             lock (zoneLock)
-                zones.TryGetValue(b.ZoneNumber, out h);
-            if (h == null)
+                zones.TryGetValue(zone.ZoneNumber, out rachioZone);
+            if (rachioZone == null)
                 return;
-            onConsole?.Invoke($"applyZone(), b.zoneNumber:{b.ZoneNumber}, b.name:{b.Name}, b.enabled:{b.Enabled}");
-            bool flag = !string.IsNullOrWhiteSpace(b.Name) && b.Name.Trim() != h.Name || b.Enabled != h.Enabled;
-            h.SetZoneName(b.Name);
-            h.SetEnabled(b.Enabled);
-            if (!(flag | g))
+            onConsole?.Invoke($"applyZone(), zone.zoneNumber:{zone.ZoneNumber}, zone.name:{zone.Name}, zone.enabled:{zone.Enabled}");
+            bool changed = !string.IsNullOrWhiteSpace(zone.Name) && zone.Name.Trim() != rachioZone.Name || zone.Enabled != rachioZone.Enabled;
+            rachioZone.SetZoneName(zone.Name);
+            rachioZone.SetEnabled(zone.Enabled);
+            if (!(changed || availabilityChanged))
                 return;
-            onUpdate?.Invoke(h);
+            onUpdate?.Invoke(rachioZone);
         }
 
         public void readSchedule()
@@ -501,17 +499,17 @@ namespace SOLNOTEC.Devices
             {
                 if (http == null || DeviceId == string.Empty)
                     return;
-                ZoneState jsonA = http.getJSON<ZoneState>("device/" + DeviceId + "/current_schedule", 3);
+                ZoneState schedule = http.getJSON<ZoneState>("device/" + DeviceId + "/current_schedule", 3);
                 if (!successfulResponse(nameof(readSchedule)))
                     return;
-                int num = jsonA != null && !string.IsNullOrEmpty(jsonA.ZoneId) ? jsonA.ZoneNumber : 0;
-                onConsole?.Invoke($"readSchedule(), zoneNumber{num}, type:{jsonA?.Status}");
+                int running = schedule != null && !string.IsNullOrEmpty(schedule.ZoneId) ? schedule.ZoneNumber : 0;
+                onConsole?.Invoke($"readSchedule(), zoneNumber{running}, type:{schedule?.Status}");
                 foreach (RachioZone zone in Zones.Values)
                 {
-                    bool flag = zone.Number == num;
-                    if (!flag || !zone.isOn)
+                    bool isRunning = zone.Number == running;
+                    if (!isRunning || !zone.isOn)
                     {
-                        if (zone.SetOnWithTimer(flag, 0))
+                        if (zone.SetOnWithTimer(isRunning, 0))
                             onUpdate?.Invoke(zone);
                     }
                 }
@@ -532,15 +530,15 @@ namespace SOLNOTEC.Devices
                     zones.TryGetValue(number, out zone);
                 if (zone == null || http == null)
                     return;
-                int num = seconds < 1 || seconds > 10800 ? 10800 : seconds;
+                int duration = seconds < 1 || seconds > RachioZone.maxSeconds ? RachioZone.maxSeconds : seconds;
                 http.putJSON("zone/start", new DurationInfo()
                 {
                     Id = zone.ZoneId,
-                    Duration = num
+                    Duration = duration
                 }, 3);
                 if (!successfulResponse("zone/start"))
                     return;
-                setZone(zone, num);
+                setZone(zone, duration);
             }
             catch (Exception ex)
             {
@@ -595,25 +593,25 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        private void setZone(RachioZone b, int g)
+        private void setZone(RachioZone running, int seconds)
         {
-            onConsole?.Invoke($"setZone(), Number:{b.Number}, value:{g}");
+            onConsole?.Invoke($"setZone(), Number:{running.Number}, value:{seconds}");
             foreach (RachioZone zone in Zones.Values)
             {
-                if (zone != b && zone.SetOnWithTimer(false, 0))
+                if (zone != running && zone.SetOnWithTimer(false, 0))
                     onUpdate?.Invoke(zone);
             }
-            if (b.SetOnWithTimer(true, g) || g > 0)
-                onUpdate?.Invoke(b);
+            if (running.SetOnWithTimer(true, seconds) || seconds > 0)
+                onUpdate?.Invoke(running);
         }
 
-        internal void NotifyZoneUpdate(RachioZone b)
+        internal void NotifyZoneUpdate(RachioZone zone)
         {
-            onConsole?.Invoke($"onZoneTimedout(), Number:{b.Number}");
-            onUpdate?.Invoke(b);
+            onConsole?.Invoke($"onZoneTimedout(), Number:{zone.Number}");
+            onUpdate?.Invoke(zone);
         }
 
-        private bool sameController(DeviceInfo b) => !b.IsDeleted && string.Equals(b.SerialNumber?.Trim(), SerialNumber, StringComparison.OrdinalIgnoreCase);
+        private bool sameController(DeviceInfo device) => !device.IsDeleted && string.Equals(device.SerialNumber?.Trim(), SerialNumber, StringComparison.OrdinalIgnoreCase);
     }
 
     public class RachioZone : SOLNOTECRelayDevice
@@ -623,7 +621,7 @@ namespace SOLNOTEC.Devices
         private string zoneId;
         private bool enabled;
         private SOLNOTECRachio controller;
-        private int runSeconds = 10800;
+        private int runSeconds = maxSeconds;
         private SOLNOTECTimer timer;
         private readonly object timerLock = new object();
 
@@ -675,19 +673,19 @@ namespace SOLNOTEC.Devices
             Controller.stopWatering();
         }
 
-        internal bool SetOnWithTimer(bool b, int g)
+        internal bool SetOnWithTimer(bool state, int seconds)
         {
-            onConsole?.Invoke($"setTimer(), number:{Number}, state:{b}, seconds:{g}");
+            onConsole?.Invoke($"setTimer(), number:{Number}, state:{state}, seconds:{seconds}");
             lock (timerLock)
             {
                 timer?.Dispose();
                 timer = null;
-                if (b && g > 0)
-                    timer = new SOLNOTECTimer(zoneTimedout, g + 5, false, false);
+                if (state && seconds > 0)
+                    timer = new SOLNOTECTimer(zoneTimedout, seconds + 5, false, false);
             }
-            bool flag = isOn != b;
-            isOn = b;
-            return flag;
+            bool changed = isOn != state;
+            isOn = state;
+            return changed;
         }
 
         private void zoneTimedout()
@@ -705,12 +703,12 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        internal void SetZoneName(string b)
+        internal void SetZoneName(string name)
         {
-            onConsole?.Invoke($"setName(), Number:{Number}, newName:{b}");
-            if (string.IsNullOrWhiteSpace(b))
+            onConsole?.Invoke($"setName(), Number:{Number}, newName:{name}");
+            if (string.IsNullOrWhiteSpace(name))
                 return;
-            Name = b.Trim();
+            Name = name.Trim();
         }
 
         internal void CancelTimer()
