@@ -37,7 +37,7 @@ namespace SOLNOTEC.SDK.Host
                 _module = module;
                 // The logger is set first so the rest of the constructor can report through
                 // onConsole.
-                onConsole = (_) => Logger.Log(_);
+                onConsole = message => Logger.Log(message);
                 isTesting = CPLLCIO.isTesting();
                 Settings.isTesting = isTesting;
                 // Properties UI is removed before licensing and debugging are set up.
@@ -45,7 +45,7 @@ namespace SOLNOTEC.SDK.Host
                 if (isTesting)
                 {
                     Logger.Start();
-                    Logger.displayMessage = _ => CrestronConsole.PrintLine(_module+": "+_);
+                    Logger.displayMessage = message => CrestronConsole.PrintLine(_module+": "+message);
                 }
                 onConsole?.Invoke($"CPLLCSDKExtension: isTesting:{isTesting}");
                 establishLicense();
@@ -165,7 +165,7 @@ namespace SOLNOTEC.SDK.Host
             }
         }
 
-        private void onDebugFlagChanged(bool _ign_)
+        private void onDebugFlagChanged(bool isSet)
         {
             onConsole?.Invoke("CPLLCSDKExtension.onDebugFlagChanged");
             // The bool argument is ignored because the state is recomputed from all sources each
@@ -183,12 +183,12 @@ namespace SOLNOTEC.SDK.Host
                 // An existing display target is kept; one is only supplied when none is set.
                 if (Logger.displayMessage == null)
                 {
-                    Logger.displayMessage = _ => CrestronConsole.PrintLine(_module+": "+_);
+                    Logger.displayMessage = message => CrestronConsole.PrintLine(_module+": "+message);
                 }
             }
             else Logger.Stop();
-            onConsole?.Invoke($"otsSDKExtension.tesUIDebugFlagChangedtingChanged: {newTestState}, Frameworks: {Frameworks != null}");
-            if (Frameworks != null) Frameworks.onConsole = newTestState ? (Action<string>)toConsole : null;
+            onConsole?.Invoke($"CPLLCSDKExtension.onDebugFlagChanged: {newTestState}, Frameworks: {Frameworks != null}");
+            if (Frameworks != null) Frameworks.onConsole = newTestState ? toConsole : null;
             debuggingChanged(newTestState);
         }
 

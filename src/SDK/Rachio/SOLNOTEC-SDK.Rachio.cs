@@ -70,7 +70,7 @@ namespace SOLNOTEC.SDK.Rachio
         public override void debuggingChanged(bool on)
         {
             onConsole?.Invoke(string.Format("{0}: debuggingChanged[{1}]", "SOLNOTEC-SDK.Rachio", on));
-            Rachio?.setConsole(on ? (System.Action<string>)toConsole : null);
+            Rachio?.setConsole(on ? toConsole : null);
         }
 
         private static SOLNOTECBaseDevice buildDevice()
@@ -174,7 +174,7 @@ namespace SOLNOTEC.SDK.Rachio
             if (key == rachioKey && Rachio != null && Rachio.isLinked) return;
             Rachio?.Dispose();
             Rachio = new SOLNOTECRachio();
-            Rachio.onConsole    = isTesting ? (System.Action<string>)toConsole : null;
+            Rachio.onConsole    = isTesting ? toConsole : null;
             Rachio.onException  = onException;
             // These handlers run during Link and only set locals, which are read just after Link
             // returns false.
@@ -207,7 +207,7 @@ namespace SOLNOTEC.SDK.Rachio
             // Recorded only after a successful link, so a failed attempt is retried on the next
             // apply.
             rachioKey = key;
-            onConsole?.Invoke($"{"SOLNOTEC-SDK.Rachio"}: Rachio:{Rachio}, zones:{zones.Count}, usesWebhooks:{Rachio.usesWebhooks} webhook:{Rachio.WebhookUrl}");
+            onConsole?.Invoke($"SOLNOTEC-SDK.Rachio: Rachio:{Rachio}, zones:{zones.Count}, usesWebhooks:{Rachio.usesWebhooks} webhook:{Rachio.WebhookUrl}");
         }
 
         private void rachioUpdateCallback(SOLNOTECBaseDevice device)
@@ -242,7 +242,7 @@ namespace SOLNOTEC.SDK.Rachio
             if (Rachio == null || !Rachio.Zones.TryGetValue(number+1, out RachioZone zone)) return;
             // Minutes from the UI are turned into seconds and capped at three hours; zero or
             // negative means the full three hours. Example: 5 gives 300 and 200 gives 10800.
-            zone.RunSeconds = seconds <= 0 ? 3 * 60 * 60 : (int)Math.Min(seconds * 60, 3 * 60 * 60);
+            zone.RunSeconds = seconds <= 0 ? RachioZone.maxSeconds : (int)Math.Min(seconds * 60, RachioZone.maxSeconds);
         }
 
         public override void onInitialize()
